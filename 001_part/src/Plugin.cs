@@ -88,7 +88,7 @@ namespace Daldevo.SonicThumperCompat
         {
             foreach (var patch in patches)
             {
-                removedPostfixes.Add(new RemovedPostfix { Target = target, Owner = patch.owner, Method = new HarmonyMethod(patch.PatchMethod) { priority = patch.priority, before = patch.before, after = patch.after, debug = patch.debug, wrapTryCatch = patch.wrapTryCatch } });
+                removedPostfixes.Add(new RemovedPostfix { Target = target, Owner = patch.owner, Method = new HarmonyMethod(patch.PatchMethod) { priority = patch.priority, before = patch.before, after = patch.after, debug = patch.debug } });
                 harmony.Unpatch(target, patch.PatchMethod);
             }
             Logger.LogInfo("Replaced " + patches.Count + " SonicThumper postfix(es) on " + target.Name + ".");
@@ -195,7 +195,7 @@ namespace Daldevo.SonicThumperCompat
             activeSources.Clear();
             angeredAudioField = null;
             rpcExecStageField = null;
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             foreach (var removed in removedPostfixes)
             {
                 try

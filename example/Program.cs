@@ -1,0 +1,114 @@
+// Plays the host: loads the plugins as BepInEx does, then makes the game's calls for each job and prints what came out.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Dawn;
+using FacilityMeltdown.MeltdownSequence;
+using FacilityMeltdown.MeltdownSequence.Behaviours;
+using GameNetcodeStuff;
+using HarmonyLib;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Compat = Daldevo.SonicThumperCompat;
+
+Host.LoadPlugins();
+var compat = Host.Manager.GetComponent<Compat.Plugin>();
+int Chases(CrawlerAI crawler) => crawler.GetComponentsInChildren<Compat.ChaseAudioLifecycle>().Length;
+AudioSource Chase(CrawlerAI crawler) => crawler.GetComponentsInChildren<Compat.ChaseAudioLifecycle>()[0].GetComponent<AudioSource>();
+void Begin(CrawlerAI crawler) => Host.Receive(crawler, () => crawler.BeginChasingPlayerClientRpc(0));
+
+// SonicThumper compatibility
+var first = Host.SpawnCrawler("Crawler A");
+var second = Host.SpawnCrawler("Crawler B");
+Begin(first);
+Begin(second);
+var source = Chase(first);
+Console.WriteLine($"S2 two crawlers chase: A {Chases(first)} source playing {source.clip.name}={source.isPlaying} at volume {source.volume}, spatialBlend {source.spatialBlend}, maxDistance {source.maxDistance}, rolloff curve copied {source.GetCustomCurve(AudioSourceCurveType.CustomRolloff) == first.creatureSFX.GetCustomCurve(AudioSourceCurveType.CustomRolloff)}; B {Chases(second)} source");
+Begin(first);
+Console.WriteLine($"S2 A begins again: A {Chases(first)} source");
+compat.Config.Bind("Audio", "ChaseVolume", 0.32f).Value = 0.5f;
+first.gameObject.BroadcastMessage("LateUpdate");
+Console.WriteLine($"S4 ChaseVolume 0.5, one frame: A's source at volume {source.volume}");
+Host.Receive(first, () => first.EatPlayerBodyClientRpc(0));
+Console.WriteLine($"S3 A eats: A {Chases(first)} source, B {Chases(second)} source");
+second.KillEnemy();
+Console.WriteLine($"S3 B killed: B {Chases(second)} source");
+var level = SceneManager.CreateScene("Level");
+var third = Host.SpawnCrawler("Crawler C");
+SceneManager.MoveGameObjectToScene(third.gameObject, level);
+Begin(third);
+SceneManager.UnloadSceneAsync(level);
+Console.WriteLine($"S3 C's scene unloaded: C {Chases(third)} source");
+var bite = new AudioClip { name = "BitePlayer" };
+first.bitePlayerSFX = bite;
+first.Start();
+Console.WriteLine($"S5 bite clip across Start: {first.bitePlayerSFX.name}, same object {ReferenceEquals(first.bitePlayerSFX, bite)}");
+
+// TestPack compatibility fix
+var bodies = new[] { 2, 5 }.Select(id => Host.SpawnRagdollSpine(id).GetComponentInParent<DeadBodyInfo>()).ToList();
+bodies.ForEach(body => body.Start());
+Console.WriteLine($"T2 ragdoll tags: player 2 {bodies[0].gameObject.tag}, player 5 {bodies[1].gameObject.tag}");
+var region = new GameObject("Region").AddComponent<PlayerPhysicsRegion>();
+region.physicsTransform = region.transform;
+var spineOfFive = Host.SpawnRagdollSpine(5);
+var spineOfOne = Host.SpawnRagdollSpine(1);
+region.OnTriggerStay(spineOfFive);
+region.OnTriggerStay(spineOfFive);
+region.OnTriggerStay(spineOfOne);
+Console.WriteLine($"T3 physics region: player 5 body parented {spineOfFive.GetComponentInParent<DeadBodyInfo>().isParentedToPhysicsRegion} by the fix (original ran for it: {region.bodiesInRegion.Contains(spineOfFive.GetComponentInParent<DeadBodyInfo>())}); player 1 body handled by the original {region.bodiesInRegion[1] == spineOfOne.GetComponentInParent<DeadBodyInfo>()}");
+
+var alice = new GameObject("Player").AddComponent<PlayerControllerB>();
+alice.playerUsername = "Alice";
+var bob = new GameObject("Player").AddComponent<PlayerControllerB>();
+bob.playerUsername = "Bob";
+StartOfRound.Instance = new GameObject("StartOfRound").AddComponent<StartOfRound>();
+StartOfRound.Instance.mapScreen = new GameObject("MapScreen").AddComponent<ManualCameraRenderer>();
+StartOfRound.Instance.mapScreenPlayerName = new GameObject("MapScreenPlayerName").AddComponent<TextMeshProUGUI>();
+var radar = StartOfRound.Instance.mapScreen;
+radar.radarTargets.Add(new TransformAndName(alice.transform, "Player #3"));
+radar.radarTargets.Add(new TransformAndName(bob.transform, "Bob2"));
+alice.SendNewPlayerValuesClientRpc();
+Console.WriteLine($"T4 radar names: {string.Join(", ", radar.radarTargets.Select(t => t.name))}; map label {StartOfRound.Instance.mapScreenPlayerName.text}");
+
+HUDManager.Instance = new GameObject("HUDManager").AddComponent<HUDManager>();
+HUDManager.Instance.itemSlotIcons = Enumerable.Range(0, 4).Select(_ => new GameObject("Icon").AddComponent<Image>()).ToArray();
+HUDManager.Instance.itemOnlySlotIcon = new GameObject("UtilityIcon").AddComponent<Image>();
+alice.DestroyItemInSlot(50);
+alice.DestroyItemInSlot(1);
+Console.WriteLine($"T9 slots 50 and 1 emptied: slot icons on {string.Join(",", HUDManager.Instance.itemSlotIcons.Select(icon => icon.enabled))}, utility icon on {HUDManager.Instance.itemOnlySlotIcon.enabled}");
+
+var dawnEnemy = new EnemyType { enemyName = "Dawn Crawler" };
+EnemyTypeExtensions.Registered[dawnEnemy] = new DawnEnemyInfo();
+var enemies = new List<SpawnableEnemyWithRarity> { new() { enemyType = dawnEnemy, rarity = 5 }, new() { enemyType = new EnemyType { enemyName = "Plain Crawler" }, rarity = 5 }, null };
+Console.WriteLine($"T5 meltdown enemies kept of Dawn, non-Dawn and null: {string.Join(", ", new MeltdownHandler().HandleEnemies(enemies).Select(e => e.enemyType.enemyName))}");
+RoundManager.Instance = new GameObject("RoundManager").AddComponent<RoundManager>();
+var lights = RoundManager.Instance.allPoweredLightsAnimators;
+lights.AddRange(new[] { new GameObject("Light").AddComponent<Animator>(), new GameObject("Light").AddComponent<Animator>() });
+UnityEngine.Object.Destroy(lights[1].gameObject);
+var emergencyLights = new MeltdownEffects().EmergencyLights();
+Console.WriteLine($"T6 emergency lights step with one destroyed animator: goes on {emergencyLights.MoveNext()}, {lights.Count} animator left");
+RoundManager.Instance = null;
+Console.WriteLine($"T6 step without RoundManager: goes on {emergencyLights.MoveNext()}");
+var cabinet = new GameObject("Cabinet").AddComponent<EnemyAI>();
+var following = new TheCabinet.CabinetState_Following(cabinet);
+following.ExecuteSlow();
+var withoutTarget = following.FollowedPlayer ?? "skipped";
+cabinet.targetPlayer = alice;
+following.ExecuteSlow();
+Console.WriteLine($"T7 cabinet ExecuteSlow: without target {withoutTarget}, with target follows {following.FollowedPlayer}");
+var console = Console.Out;
+var coronerLog = new StringWriter();
+Console.SetOut(coronerLog);
+Coroner.Patch.GiantKiwiAIAnimationEventBPatch.Postfix();
+Console.SetOut(console);
+Console.WriteLine($"T8 Coroner Giant Sapsucker postfix on a living player: logged \"{coronerLog.ToString().Trim()}\"");
+
+// Shutdown
+var fourth = Host.SpawnCrawler("Crawler D");
+Begin(fourth);
+UnityEngine.Object.Destroy(compat);
+string Postfixes(string method) => string.Join(", ", Harmony.GetPatchInfo(AccessTools.Method(typeof(CrawlerAI), method)).Postfixes.Select(p => p.owner + " " + p.PatchMethod.Name));
+Console.WriteLine($"S6 plugin destroyed: D {Chases(fourth)} source; postfixes on BeginChasingPlayerClientRpc: {Postfixes("BeginChasingPlayerClientRpc")}; on EatPlayerBodyClientRpc: {Postfixes("EatPlayerBodyClientRpc")}");
