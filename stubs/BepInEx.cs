@@ -50,7 +50,8 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             object entry;
-            if (!entries.TryGetValue(section + "." + key, out entry)) entries[section + "." + key] = entry = new ConfigEntry<T> { Value = defaultValue };
+            var path = section + "." + key;
+            if (!entries.TryGetValue(path, out entry)) entries[path] = entry = new ConfigEntry<T> { Value = defaultValue };
             return (ConfigEntry<T>)entry;
         }
     }
