@@ -1,7 +1,11 @@
 // The host's part: loads the plugins as BepInEx does and builds the game objects whose calls the example makes.
 using System;
+using System.Linq;
+using GameNetcodeStuff;
+using TMPro;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.UI;
 
 public static class Host
 {
@@ -38,6 +42,32 @@ public static class Host
         target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Execute;
         try { call(); }
         finally { target.__rpc_exec_stage = NetworkBehaviour.__RpcExecStage.Send; }
+    }
+
+    public static PlayerControllerB SpawnPlayer(string username)
+    {
+        var player = new GameObject("Player").AddComponent<PlayerControllerB>();
+        player.playerUsername = username;
+        return player;
+    }
+
+    // The ship's map screen with its player label, showing these radar targets.
+    public static ManualCameraRenderer OpenMapScreen(params TransformAndName[] targets)
+    {
+        StartOfRound.Instance = new GameObject("StartOfRound").AddComponent<StartOfRound>();
+        StartOfRound.Instance.mapScreen = new GameObject("MapScreen").AddComponent<ManualCameraRenderer>();
+        StartOfRound.Instance.mapScreenPlayerName = new GameObject("MapScreenPlayerName").AddComponent<TextMeshProUGUI>();
+        StartOfRound.Instance.mapScreen.radarTargets.AddRange(targets);
+        return StartOfRound.Instance.mapScreen;
+    }
+
+    // The HUD with four item slot icons and the utility slot's icon.
+    public static HUDManager ShowHud()
+    {
+        HUDManager.Instance = new GameObject("HUDManager").AddComponent<HUDManager>();
+        HUDManager.Instance.itemSlotIcons = Enumerable.Range(0, 4).Select(_ => new GameObject("Icon").AddComponent<Image>()).ToArray();
+        HUDManager.Instance.itemOnlySlotIcon = new GameObject("UtilityIcon").AddComponent<Image>();
+        return HUDManager.Instance;
     }
 
     // A player's ragdoll whose spine collider sits on the ragdoll layer, as in the game's prefab.

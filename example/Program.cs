@@ -6,12 +6,9 @@ using System.Linq;
 using Dawn;
 using FacilityMeltdown.MeltdownSequence;
 using FacilityMeltdown.MeltdownSequence.Behaviours;
-using GameNetcodeStuff;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using Compat = Daldevo.SonicThumperCompat;
 
 Host.LoadPlugins();
@@ -58,27 +55,18 @@ var spineOfOne = Host.SpawnRagdollSpine(1);
 region.OnTriggerStay(spineOfFive);
 region.OnTriggerStay(spineOfFive);
 region.OnTriggerStay(spineOfOne);
-Console.WriteLine($"T3 physics region: player 5 body parented {spineOfFive.GetComponentInParent<DeadBodyInfo>().isParentedToPhysicsRegion} by the fix (original ran for it: {region.bodiesInRegion.Contains(spineOfFive.GetComponentInParent<DeadBodyInfo>())}); player 1 body handled by the original {region.bodiesInRegion[1] == spineOfOne.GetComponentInParent<DeadBodyInfo>()}");
+var bodyOfFive = spineOfFive.GetComponentInParent<DeadBodyInfo>();
+Console.WriteLine($"T3 physics region: player 5 body parented {bodyOfFive.isParentedToPhysicsRegion} by the fix (original ran for it: {region.bodiesInRegion.Contains(bodyOfFive)}); player 1 body handled by the original {region.bodiesInRegion[1] == spineOfOne.GetComponentInParent<DeadBodyInfo>()}");
 
-var alice = new GameObject("Player").AddComponent<PlayerControllerB>();
-alice.playerUsername = "Alice";
-var bob = new GameObject("Player").AddComponent<PlayerControllerB>();
-bob.playerUsername = "Bob";
-StartOfRound.Instance = new GameObject("StartOfRound").AddComponent<StartOfRound>();
-StartOfRound.Instance.mapScreen = new GameObject("MapScreen").AddComponent<ManualCameraRenderer>();
-StartOfRound.Instance.mapScreenPlayerName = new GameObject("MapScreenPlayerName").AddComponent<TextMeshProUGUI>();
-var radar = StartOfRound.Instance.mapScreen;
-radar.radarTargets.Add(new TransformAndName(alice.transform, "Player #3"));
-radar.radarTargets.Add(new TransformAndName(bob.transform, "Bob2"));
+var alice = Host.SpawnPlayer("Alice");
+var radar = Host.OpenMapScreen(new TransformAndName(alice.transform, "Player #3"), new TransformAndName(Host.SpawnPlayer("Bob").transform, "Bob2"));
 alice.SendNewPlayerValuesClientRpc();
 Console.WriteLine($"T4 radar names: {string.Join(", ", radar.radarTargets.Select(t => t.name))}; map label {StartOfRound.Instance.mapScreenPlayerName.text}");
 
-HUDManager.Instance = new GameObject("HUDManager").AddComponent<HUDManager>();
-HUDManager.Instance.itemSlotIcons = Enumerable.Range(0, 4).Select(_ => new GameObject("Icon").AddComponent<Image>()).ToArray();
-HUDManager.Instance.itemOnlySlotIcon = new GameObject("UtilityIcon").AddComponent<Image>();
+var hud = Host.ShowHud();
 alice.DestroyItemInSlot(50);
 alice.DestroyItemInSlot(1);
-Console.WriteLine($"T9 slots 50 and 1 emptied: slot icons on {string.Join(",", HUDManager.Instance.itemSlotIcons.Select(icon => icon.enabled))}, utility icon on {HUDManager.Instance.itemOnlySlotIcon.enabled}");
+Console.WriteLine($"T9 slots 50 and 1 emptied: slot icons on {string.Join(",", hud.itemSlotIcons.Select(icon => icon.enabled))}, utility icon on {hud.itemOnlySlotIcon.enabled}");
 
 var dawnEnemy = new EnemyType { enemyName = "Dawn Crawler" };
 EnemyTypeExtensions.Registered[dawnEnemy] = new DawnEnemyInfo();

@@ -6,34 +6,15 @@ using System.Text.RegularExpressions;
 using Dawn;
 using FacilityMeltdown.MeltdownSequence;
 using FacilityMeltdown.MeltdownSequence.Behaviours;
-using GameNetcodeStuff;
 using HarmonyLib;
 using TestPackCompatibilityFix;
 using TheCabinet;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 public class TestPackTests
 {
     public TestPackTests() { Loaded.Reload(); }
-
-    private static PlayerControllerB Player(string username)
-    {
-        var player = new GameObject("Player").AddComponent<PlayerControllerB>();
-        player.playerUsername = username;
-        return player;
-    }
-
-    private static ManualCameraRenderer MapScreen(params TransformAndName[] targets)
-    {
-        StartOfRound.Instance = new GameObject("StartOfRound").AddComponent<StartOfRound>();
-        StartOfRound.Instance.mapScreen = new GameObject("MapScreen").AddComponent<ManualCameraRenderer>();
-        StartOfRound.Instance.mapScreenPlayerName = new GameObject("MapScreenPlayerName").AddComponent<TextMeshProUGUI>();
-        StartOfRound.Instance.mapScreen.radarTargets.AddRange(targets);
-        return StartOfRound.Instance.mapScreen;
-    }
 
     [Fact]
     public void LoadAppliesEveryPatchClassWithoutTranspilerComplaints()
@@ -97,10 +78,10 @@ public class TestPackTests
     [Fact]
     public void NewPlayerValuesRepairOnlyForeignRadarNamesAndShowTheLabel()
     {
-        var radar = MapScreen(new TransformAndName(Player("Alice").transform, "Player #3"), new TransformAndName(Player("Bob").transform, "Bob2"),
-            new TransformAndName(Player("Carol").transform, "Carol"), new TransformAndName(Player("Dave").transform, "DaveX"));
+        var radar = Host.OpenMapScreen(new TransformAndName(Host.SpawnPlayer("Alice").transform, "Player #3"), new TransformAndName(Host.SpawnPlayer("Bob").transform, "Bob2"),
+            new TransformAndName(Host.SpawnPlayer("Carol").transform, "Carol"), new TransformAndName(Host.SpawnPlayer("Dave").transform, "DaveX"));
         radar.targetTransformIndex = 1;
-        Player("Eve").SendNewPlayerValuesClientRpc();
+        Host.SpawnPlayer("Eve").SendNewPlayerValuesClientRpc();
         Assert.Equal(new[] { "Alice", "Bob2", "Carol", "Dave" }, radar.radarTargets.Select(target => target.name));
         Assert.Equal("Bob2", StartOfRound.Instance.mapScreenPlayerName.text);
     }
@@ -111,7 +92,7 @@ public class TestPackTests
     [InlineData("UpdateRadarTargetName", null)]
     public void RadarHooksRepairNamesAndOnlyTheSyncShowsTheLabel(string hook, string label)
     {
-        var radar = MapScreen(new TransformAndName(Player("Alice").transform, "Player #3"));
+        var radar = Host.OpenMapScreen(new TransformAndName(Host.SpawnPlayer("Alice").transform, "Player #3"));
         if (hook == "SyncOrderOfRadarBoostersInList") radar.SyncOrderOfRadarBoostersInList();
         if (hook == "updateMapTarget") radar.updateMapTarget(0);
         if (hook == "UpdateRadarTargetName") radar.UpdateRadarTargetName();
@@ -125,12 +106,10 @@ public class TestPackTests
     [InlineData(7, new[] { true, true, true, true }, true)]
     public void DestroyItemInSlotTurnsOffTheSlotsIcon(int slot, bool[] slotIconsOn, bool utilityIconOn)
     {
-        HUDManager.Instance = new GameObject("HUDManager").AddComponent<HUDManager>();
-        HUDManager.Instance.itemSlotIcons = Enumerable.Range(0, 4).Select(_ => new GameObject("Icon").AddComponent<Image>()).ToArray();
-        HUDManager.Instance.itemOnlySlotIcon = new GameObject("UtilityIcon").AddComponent<Image>();
-        Player("Alice").DestroyItemInSlot(slot);
-        Assert.Equal(slotIconsOn, HUDManager.Instance.itemSlotIcons.Select(icon => icon.enabled));
-        Assert.Equal(utilityIconOn, HUDManager.Instance.itemOnlySlotIcon.enabled);
+        var hud = Host.ShowHud();
+        Host.SpawnPlayer("Alice").DestroyItemInSlot(slot);
+        Assert.Equal(slotIconsOn, hud.itemSlotIcons.Select(icon => icon.enabled));
+        Assert.Equal(utilityIconOn, hud.itemOnlySlotIcon.enabled);
     }
 
     [Fact]
@@ -168,7 +147,7 @@ public class TestPackTests
         var following = new CabinetState_Following(cabinet);
         following.ExecuteSlow();
         Assert.Null(following.FollowedPlayer);
-        cabinet.targetPlayer = Player("Alice");
+        cabinet.targetPlayer = Host.SpawnPlayer("Alice");
         following.ExecuteSlow();
         Assert.Equal("Alice", following.FollowedPlayer);
     }
