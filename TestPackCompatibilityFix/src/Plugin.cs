@@ -41,7 +41,7 @@ internal static class RagdollTagCompatibility
 
     private static bool TryConvertPlayerId(object value, out int playerId)
     {
-        try { playerId = System.Convert.ToInt32(value); return true; }
+        try { playerId = Convert.ToInt32(value); return true; }
         catch { playerId = -1; return false; }
     }
 }
@@ -198,7 +198,7 @@ internal static class FacilityMeltdownEnemyFilterPatch
         return AccessTools.TypeByName("FacilityMeltdown.MeltdownSequence.Behaviours.MeltdownHandler+<>c__DisplayClass20_0") != null;
     }
 
-    private static System.Reflection.MethodBase TargetMethod()
+    private static MethodBase TargetMethod()
     {
         Type displayClass = AccessTools.TypeByName("FacilityMeltdown.MeltdownSequence.Behaviours.MeltdownHandler+<>c__DisplayClass20_0");
         return displayClass == null
@@ -228,7 +228,7 @@ internal static class FacilityMeltdownEnemyFilterPatch
         {
             dawnEnemyInfo = getDawnInfo.Invoke(null, new object[] { enemy.enemyType });
         }
-        catch (System.Exception exception)
+        catch (Exception exception)
         {
             Plugin.ModLogger.LogWarning($"Could not check FacilityMeltdown enemy metadata: {exception.GetBaseException().Message}");
             __result = false;
@@ -260,7 +260,7 @@ internal static class FacilityMeltdownEmergencyLightsPatch
         return AccessTools.TypeByName("FacilityMeltdown.MeltdownSequence.MeltdownEffects+<EmergencyLights>d__8") != null;
     }
 
-    private static System.Reflection.MethodBase TargetMethod()
+    private static MethodBase TargetMethod()
     {
         Type stateMachineType = AccessTools.TypeByName("FacilityMeltdown.MeltdownSequence.MeltdownEffects+<EmergencyLights>d__8");
         return stateMachineType == null
@@ -292,7 +292,7 @@ internal static class TheCabinetFollowingStatePatch
         return AccessTools.TypeByName("TheCabinet.CabinetState_Following") != null;
     }
 
-    private static System.Reflection.MethodBase TargetMethod()
+    private static MethodBase TargetMethod()
     {
         Type stateType = AccessTools.TypeByName("TheCabinet.CabinetState_Following");
         if (stateType == null)
@@ -327,7 +327,7 @@ internal static class CoronerGiantSapsuckerLogPatch
                AccessTools.TypeByName("Coroner.Patch.CauseOfDeathPatchState") != null;
     }
 
-    private static System.Reflection.MethodBase TargetMethod()
+    private static MethodBase TargetMethod()
     {
         Type patchType = AccessTools.TypeByName("Coroner.Patch.GiantKiwiAIAnimationEventBPatch");
         Type patchStateType = AccessTools.TypeByName("Coroner.Patch.CauseOfDeathPatchState");
