@@ -68,7 +68,7 @@ namespace Daldevo.SonicThumperCompat
                 instance = this;
                 ready = true;
                 SceneManager.sceneUnloaded += OnSceneUnloaded;
-                Logger.LogInfo("SonicThumper compatibility 1.1.0 ready: ChaseVolume=" + Volume + "; per-crawler lifecycle/anti-stacking; SoundAPI BitePlayer preserved; chase is local 3D only (no uncancellable radio one-shot).");
+                Logger.LogInfo("SonicThumper compatibility " + PluginVersion + " ready: ChaseVolume=" + Volume + "; per-crawler lifecycle/anti-stacking; SoundAPI BitePlayer preserved; chase is local 3D only (no uncancellable radio one-shot).");
             }
             catch (Exception exception) { Shutdown(); Logger.LogError("SonicThumper compatibility was not enabled: " + exception); }
         }
